@@ -76,6 +76,7 @@ namespace PDXpert
             collection["MACAddresses"] = string.Join(",", NetworkInterface.GetAllNetworkInterfaces()
                 .Where(x => x.NetworkInterfaceType == NetworkInterfaceType.Ethernet)
                 .Select(x => x.GetPhysicalAddress().ToString()));
+            CollectProccessorIds(collection);
 
             using (var client = new WebClient())
             {

@@ -85,7 +85,6 @@ namespace LoginServer
                     case "GET /App":
                         var zip = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".zip");
                         ZipFile.CreateFromDirectory(Option("app"), zip);
-                        context.Response.StatusCode = status;
                         context.Response.Close(File.ReadAllBytes(zip), true);
                         File.Delete(zip);
                         continue;

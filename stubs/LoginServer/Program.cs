@@ -3,8 +3,8 @@
 // on GET /App, and prints the fields of a first-run report posted to /InstallTrack.aspx, which the
 // launcher sends through it as an HTTP proxy.
 //
-// LoginServer.exe --port 8080 --user Admin:secret [--user name:password ...] [--version 1.0.0.0]
-//   [--app DIR] [--entry-assembly FILE] [--entry-type TYPE] [--entry-method NAME]
+// LoginServer.exe --port 8080 --app DIR --user Admin:secret [--user name:password ...]
+//   [--version 1.0.0.0] [--entry-assembly FILE] [--entry-type TYPE] [--entry-method NAME]
 //   [--reentry-method NAME] [--starting SECONDS]
 using System;
 using System.Collections.Generic;

@@ -81,7 +81,7 @@ namespace PDXpert
             using (var client = new WebClient())
             {
                 client.Headers[HttpRequestHeader.UserAgent] = string.Format(@"Mozilla/5.0 PDXpertInstaller/Client/{0}", version);
-                client.UploadValues("http://installs.example/InstallTrack.aspx", collection);
+                client.UploadValues("https://installs.example/InstallTrack.aspx", collection);
             }
         }
 

@@ -1,7 +1,6 @@
 // Stand-in for the PDXpert server, which can't be had here. It signs users in on POST /Login
 // (503 while still starting, 403 for a bad login, else a Token), hands out the client app as a zip
-// on GET /App, and prints the fields of a first-run report posted to /InstallTrack.aspx, which the
-// launcher sends through it as an HTTP proxy.
+// on GET /App.
 //
 // LoginServer.exe --port 8080 --app DIR --user Admin:secret [--user name:password ...]
 //   [--version 1.0.0.0] [--entry-assembly FILE] [--entry-type TYPE] [--entry-method NAME]
@@ -13,7 +12,6 @@ using System.IO.Compression;
 using System.Net;
 using System.Runtime.Serialization;
 using System.Text;
-using System.Web;
 using System.Xml;
 using PDXpert.Client;
 
@@ -88,11 +86,6 @@ namespace LoginServer
                         context.Response.Close(File.ReadAllBytes(zip), true);
                         File.Delete(zip);
                         continue;
-                    case "POST /InstallTrack.aspx":
-                        var fields = HttpUtility.ParseQueryString(body);
-                        foreach (string key in fields)
-                            Console.WriteLine(key + "=" + fields[key]);
-                        break;
                     default:
                         status = 404;
                         break;

@@ -1,7 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -15,34 +15,41 @@ namespace PDXpert.Tests
 
         public void Dispose() => WebRequest.DefaultWebProxy = proxy;
 
-        private static void RunAndWaitForMarkerGone(int proxyPort)
+        private static void Run(int proxyPort)
         {
             File.WriteAllText(Marker, "");
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + proxyPort);
             FirstRun.RunAsync();
+        }
+
+        private static void AssertMarkerGone()
+        {
             for (int i = 0; i < 300 && File.Exists(Marker); i++) Thread.Sleep(100);
             Assert.False(File.Exists(Marker));
         }
 
+        /// <summary>
+        /// The report goes over HTTPS, so all a proxy sees of it is the tunnel to the report server.
+        /// </summary>
         [Fact]
-        public void FirstRunIsReportedAndTheMarkerDeleted()
+        public void FirstRunIsReportedThroughATlsTunnelAndTheMarkerDeleted()
         {
-            using (var server = new Server())
-            {
-                RunAndWaitForMarkerGone(server.Port);
-
-                var fields = new List<string>();
-                while (!fields.Contains("FileName=Client")) fields.Add(server.ReadLine());
-                Assert.Contains("ProductVersion=" + typeof(FirstRun).Assembly.GetName().Version, fields);
-                Assert.Contains("MachineName=" + Environment.MachineName, fields);
-                Assert.Contains("UserName=" + Environment.UserName, fields);
-            }
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Run(((IPEndPoint)listener.LocalEndpoint).Port);
+            var accept = listener.AcceptTcpClientAsync();
+            Assert.True(accept.Wait(TimeSpan.FromSeconds(30)), "nothing was reported");
+            using (var reader = new StreamReader(accept.Result.GetStream()))
+                Assert.Equal("CONNECT installs.example:443 HTTP/1.1", reader.ReadLine());
+            listener.Stop();
+            AssertMarkerGone();
         }
 
         [Fact]
         public void FailedReportStillDeletesTheMarker()
         {
-            RunAndWaitForMarkerGone(Server.FreePort());
+            Run(Server.FreePort());
+            AssertMarkerGone();
         }
     }
 }

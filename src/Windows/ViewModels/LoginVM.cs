@@ -328,7 +328,8 @@ namespace PDXpert.Windows.ViewModels
             }
             catch (Exception ex)
             {
-                // Failures are only logged; the user gets no message.
+                // Failures are logged and shown in the window's message line.
+                Message = ex.Message;
                 log.Error(ex);
             }
         }

@@ -22,7 +22,8 @@ namespace PDXpert.Client;
 public class TemporaryFailureException : Exception
 {
     /// <summary>
-    /// Defaults to 60 seconds unless the three-argument constructor supplies a value.
+    /// Defaults to 60 seconds unless the three-argument constructor supplies a value, which
+    /// serialization keeps.
     /// </summary>
     private readonly int _retryInSeconds = 60;
 
@@ -43,6 +44,13 @@ public class TemporaryFailureException : Exception
         SerializationInfo info,
         StreamingContext context) : base(info, context)
     {
+        _retryInSeconds = info.GetInt32(nameof(RetryInSeconds));
+    }
+
+    public override void GetObjectData(SerializationInfo info, StreamingContext context)
+    {
+        base.GetObjectData(info, context);
+        info.AddValue(nameof(RetryInSeconds), _retryInSeconds);
     }
 
     public int RetryInSeconds => _retryInSeconds;

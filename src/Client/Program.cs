@@ -1,7 +1,6 @@
 using Microsoft.VisualBasic.ApplicationServices;
 using NLog;
 using NLog.Config;
-using NLog.Layouts;
 using NLog.Targets;
 using NLog.Targets.Wrappers;
 using PDXpert.Properties;
@@ -217,14 +216,14 @@ internal class Program : WindowsFormsApplicationBase
         var prefix = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         var fileTarget = new FileTarget
         {
-            ArchiveFileName = (Layout)Path.Combine(prefix, "PDXpert\\Logs\\PDXpert.log.{#}"),
+            ArchiveFileName = Path.Combine(prefix, "PDXpert\\Logs\\PDXpert.log.{#}"),
             ArchiveAboveSize = 2097152L,
             ArchiveNumbering = ArchiveNumberingMode.Rolling,
             ConcurrentWrites = true,
             Encoding = Encoding.GetEncoding("iso-8859-2"),
-            FileName = (Layout)Path.Combine(prefix, "PDXpert\\Logs\\PDXpert.log"),
+            FileName = Path.Combine(prefix, "PDXpert\\Logs\\PDXpert.log"),
             KeepFileOpen = false,
-            Layout = (Layout)"${longdate} [${threadid}] ${level} ${logger} - ${message} ${exception:format=ToString,StackTrace}",
+            Layout = "${longdate} [${threadid}] ${level} ${logger} - ${message} ${exception:format=ToString,StackTrace}",
             MaxArchiveFiles = 10
         };
 

@@ -76,7 +76,7 @@ namespace PDXpert
             collection["MACAddresses"] = string.Join(",", NetworkInterface.GetAllNetworkInterfaces()
                 .Where(x => x.NetworkInterfaceType == NetworkInterfaceType.Ethernet)
                 .Select(x => x.GetPhysicalAddress().ToString()));
-            CollectProccessorIds(collection);
+            CollectProcessorIds(collection);
 
             using (var client = new WebClient())
             {
@@ -85,7 +85,7 @@ namespace PDXpert
             }
         }
 
-        private static void CollectProccessorIds(NameValueCollection collection)
+        private static void CollectProcessorIds(NameValueCollection collection)
         {
             try
             {

@@ -234,10 +234,10 @@ internal class Program : WindowsFormsApplicationBase
             Name = fileTarget.Name, QueueLimit = 5000, OverflowAction = AsyncTargetWrapperOverflowAction.Discard
         };
 
-        // Step 3. Define rules
+        // Define rules
         config.AddRule(LogLevel.Info, LogLevel.Fatal, asyncLogFile);
 
-        // Step 4. Activate the configuration
+        // Activate the configuration
         LogManager.Setup().LoadConfiguration(config);
 
         log = LogManager.GetCurrentClassLogger();

@@ -23,17 +23,12 @@ namespace PDXpert.Tests
             {
                 UseShellExecute = false, RedirectStandardOutput = true
             });
-            Assert.StartsWith("Listening", ReadLine());
+            var line = process.StandardOutput.ReadLineAsync();
+            Assert.True(line.Wait(TimeSpan.FromSeconds(30)), "the server printed nothing");
+            Assert.StartsWith("Listening", line.Result);
         }
 
         public int Port { get; } = FreePort();
-
-        public string ReadLine()
-        {
-            var line = process.StandardOutput.ReadLineAsync();
-            Assert.True(line.Wait(TimeSpan.FromSeconds(30)), "the server printed nothing");
-            return line.Result;
-        }
 
         public static int FreePort()
         {
